@@ -341,9 +341,10 @@ public partial class AccountWindow : Window
             DisplayNameTextBox.Text = selected.DisplayName;
             if (_session is not null)
             {
-                // This await can finish after the selection has moved on, so the password shown
-                // may belong to an earlier item.
+                // This await can finish after the selection has moved on; such a read is dropped, so
+                // the password shown always belongs to the item selected now.
                 var storedPassword = await _credentialStore.GetPasswordAsync(_session.Username, selected.DeviceId);
+                if (!Equals(KnownSystemsList.SelectedItem, selected)) return;
                 SystemPasswordInput.Password = storedPassword ?? string.Empty;
                 SaveSystemPasswordCheckBox.IsChecked = storedPassword is not null;
             }
