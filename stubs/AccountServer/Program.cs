@@ -11,6 +11,7 @@ var gate = new object();
 var accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
 var sessions = new Dictionary<string, (string Username, DateTimeOffset ExpiresAt)>();
 var sessionLifetime = TimeSpan.FromHours(1);
+const string SessionExpired = "Die Anmeldung ist abgelaufen. Bitte erneut anmelden.";
 
 static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
 static bool IsValidUsername(string? username) =>
@@ -83,7 +84,7 @@ app.MapGet("/api/known-systems", (HttpRequest request) =>
     lock (gate)
     {
         var account = Authenticate(request);
-        return account is null ? Error(401, "Die Anmeldung ist abgelaufen. Bitte erneut anmelden.") : Results.Ok(account.Systems.ToList());
+        return account is null ? Error(401, SessionExpired) : Results.Ok(account.Systems.ToList());
     }
 });
 
@@ -94,7 +95,7 @@ app.MapPut("/api/known-systems/{deviceId}", (string deviceId, KnownSystemRequest
     lock (gate)
     {
         var account = Authenticate(request);
-        if (account is null) return Error(401, "Die Anmeldung ist abgelaufen. Bitte erneut anmelden.");
+        if (account is null) return Error(401, SessionExpired);
         var index = account.Systems.FindIndex(system => system.DeviceId == deviceId);
         if (index < 0) account.Systems.Add(new KnownSystem(Guid.NewGuid(), deviceId, displayName));
         else account.Systems[index] = account.Systems[index] with { DisplayName = displayName };
@@ -107,7 +108,7 @@ app.MapDelete("/api/known-systems/{id:guid}", (Guid id, HttpRequest request) =>
     lock (gate)
     {
         var account = Authenticate(request);
-        if (account is null) return Error(401, "Die Anmeldung ist abgelaufen. Bitte erneut anmelden.");
+        if (account is null) return Error(401, SessionExpired);
         return account.Systems.RemoveAll(system => system.Id == id) > 0 ? Results.NoContent() : Error(404, "Dieses System ist nicht bekannt.");
     }
 });
