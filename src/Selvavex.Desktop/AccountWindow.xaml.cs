@@ -137,11 +137,11 @@ public partial class AccountWindow : Window
             UsernameAvailabilityText.Foreground = availability.Available ? Brushes.SeaGreen : Brushes.Firebrick;
             UpdateRegisterButton();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // A newer username input canceled this check.
+            // A newer username input canceled this check; a time-out inside the service is shown below.
         }
-        catch (Exception exception) when (exception is AccountServiceException or HttpRequestException)
+        catch (Exception exception) when (exception is AccountServiceException or HttpRequestException or TaskCanceledException)
         {
             UsernameAvailabilityText.Text = "Verfügbarkeit konnte nicht geprüft werden.";
             UsernameAvailabilityText.Foreground = Brushes.Firebrick;
@@ -321,6 +321,10 @@ public partial class AccountWindow : Window
         // Only local state is discarded; no server call is made on logout.
         _session = null;
         _knownSystems.Clear();
+        DeviceIdTextBox.Clear();
+        DisplayNameTextBox.Clear();
+        SystemPasswordInput.Clear();
+        SaveSystemPasswordCheckBox.IsChecked = false;
         SystemsPanel.Visibility = Visibility.Collapsed;
         AuthenticationPanel.Visibility = Visibility.Visible;
         RegistrationPanel.Visibility = Visibility.Collapsed;
